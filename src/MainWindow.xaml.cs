@@ -93,7 +93,7 @@ namespace ixmeVex.Updater
             
             // Only the idle status text is replaced, so error or progress messages stay visible
             // when the language changes.
-            if (TxtStatus.Text == "Gotowy do działania." || TxtStatus.Text == "Ready." || string.IsNullOrWhiteSpace(TxtStatus.Text))
+            if (LocalizationService.Translations.Values.Any(t => t["StatusReady"] == TxtStatus.Text) || string.IsNullOrWhiteSpace(TxtStatus.Text))
             {
                 TxtStatus.Text = LocalizationService.Get("StatusReady");
             }

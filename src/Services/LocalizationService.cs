@@ -63,7 +63,7 @@ namespace ixmeVex.Updater.Services
         /// outer dictionary uses the default case-sensitive comparer, so new language codes must be
         /// added in lowercase to match CurrentCode and DetectSystemLanguage.
         /// </summary>
-        private static readonly Dictionary<string, Dictionary<string, string>> Translations = new Dictionary<string, Dictionary<string, string>>
+        internal static readonly Dictionary<string, Dictionary<string, string>> Translations = new Dictionary<string, Dictionary<string, string>>
         {
             ["pl"] = new Dictionary<string, string>
             {
