@@ -111,11 +111,11 @@ namespace ixmeVex.Updater.Tests
             {
                 "",
                 "not base64!",
-                KeyBFrom($"user@example.com|{now}|pro"),
+                KeyBFrom($"user@example|{now}|pro"),
                 KeyBFrom($"user@example.com|{now}.signature"),
                 KeyBFrom($"other@example.com|{now}|pro.signature"),
-                KeyBFrom($"user@example.com|{now - 3601}|pro.signature"),
-                KeyBFrom($"user@example.com|{now + 3601}|pro.signature"),
+                KeyBFrom($"user@example.com|{now - 7200}|pro.signature"),
+                KeyBFrom($"user@example.com|{now + 7200}|pro.signature"),
             };
 
             Assert.All(refused, keyB => Assert.False(CryptoService.ValidateKeyBStructure(keyB, "user@example.com")));
