@@ -345,6 +345,10 @@ namespace ixmeVex.Updater
                     // unknown (0), the received count stands in for it.
                     TxtStatus.Text = string.Format(LocalizationService.Get("StatusDownloadingFormat"), report.BytesReceived / 1048576.0, (report.TotalBytes > 0 ? report.TotalBytes : report.BytesReceived) / 1048576.0, report.SpeedBytesPerSecond / 1048576.0);
                 }
+                else if (report.StatusMessage.StartsWith("Connecting"))
+                {
+                    TxtStatus.Text = LocalizationService.Get("StatusConnecting");
+                }
                 else if (report.StatusMessage.StartsWith("Decrypting"))
                 {
                     TxtStatus.Text = LocalizationService.Get("StatusDecrypting");

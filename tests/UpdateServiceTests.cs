@@ -27,6 +27,7 @@ namespace ixmeVex.Updater.Tests
         public UpdateServiceTests()
         {
             Directory.CreateDirectory(_dir);
+            LocalizationService.CurrentCode = "en";
         }
 
         public void Dispose()
@@ -91,7 +92,7 @@ namespace ixmeVex.Updater.Tests
 
         [Theory]
         [InlineData(403, "{\"message\":\"Licence expired\"}", "Licence expired")]
-        [InlineData(429, "{\"message\":\"Licence expired\"}", "Zbyt wiele prób logowania")]
+        [InlineData(429, "{\"message\":\"Licence expired\"}", "Too many attempts (limit 2 per minute)")]
         [InlineData(500, "<html>oops</html>", "Authentication failed (HTTP 500)")]
         [InlineData(200, "{\"other\":1}", "did not contain validation Key [B]")]
         public async Task VerifyRefusalsBecomeErrors(int status, string body, string expected)
@@ -210,7 +211,28 @@ namespace ixmeVex.Updater.Tests
 
             _server.Reply(429, "{}");
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Download());
-            Assert.StartsWith("Przekroczono limit pobrań", error.Message);
+            Assert.StartsWith("Too many attempts (limit 2 per minute)", error.Message);
+        }
+
+        [Fact]
+        public async Task DownloadWaitsWhileTheEditorRuns()
+        {
+            string editor = Path.Combine(_dir, "nEditor");
+            File.Copy("/bin/sleep", editor);
+            _server.Reply(404, "");
+            using (var running = System.Diagnostics.Process.Start(editor, "30"))
+            {
+                try
+                {
+                    var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Download());
+                    Assert.StartsWith("nEditor is currently running", error.Message);
+                }
+                finally
+                {
+                    running.Kill();
+                    running.WaitForExit();
+                }
+            }
         }
 
         [Fact]

@@ -506,7 +506,7 @@ namespace ixmeVex.Updater.Services
                 ["StatusActiveFound"] = "Licenc aktív. {0} verzió található.",
                 ["StatusNoVersions"] = "Nincs elérhető verzió letöltésre.",
                 ["StatusConnecting"] = "Csatlakozás a letöltési szerverhez...",
-                ["StatusDecrypting"] = "Frissítési csomag kicsomagolása...",
+                ["StatusDecrypting"] = "Frissítési csomag visszafejtése...",
                 ["StatusExtracting"] = "Fájlok kicsomagolása és frissítése...",
                 ["StatusSuccess"] = "A frissítés a(z) {0} verzióra sikeresen befejeződött!\nFrissített fájlok: {1}",
                 ["StatusDownloadingFormat"] = "Letöltés: {0:0.0} MB / {1:0.0} MB ({2:0.0} MB/s)",

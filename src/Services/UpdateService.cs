@@ -34,8 +34,8 @@ namespace ixmeVex.Updater.Services
             // 4.7.2; it is OR-ed with Tls12 so both protocols are offered.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
 
-            // One client is shared for the process lifetime; the 15 minute timeout covers the
-            // whole streamed download, not just the headers.
+            // One client is shared for the process lifetime; the 15 minute timeout covers each
+            // request up to its response headers, so a streamed download body is read past it.
             HttpClient = new HttpClient();
             HttpClient.Timeout = TimeSpan.FromMinutes(15);
         }
@@ -62,11 +62,11 @@ namespace ixmeVex.Updater.Services
 
             if (!response.IsSuccessStatusCode)
             {
-                // HTTP 429 gets its own message before the body is inspected, so a rate-limit
-                // reply never shows the server's text.
+                // HTTP 429 gets its own message, in the selected language, before the body is
+                // inspected, so a rate-limit reply never shows the server's text.
                 if (response.StatusCode == (HttpStatusCode)429)
                 {
-                    throw new InvalidOperationException("Zbyt wiele prób logowania (maksymalnie 2 na minutę). Odczekaj chwilę przed kolejną próbą.");
+                    throw new InvalidOperationException(LocalizationService.Get("ErrorRateLimit"));
                 }
 
                 var errorMsg = $"Authentication failed (HTTP {(int)response.StatusCode})";
@@ -185,11 +185,11 @@ namespace ixmeVex.Updater.Services
             }
 
             // Extraction overwrites files in place, so it refuses to start while any process named
-            // "ixmeVex" is running.
-            var ixmeVexProcesses = Process.GetProcessesByName("ixmeVex");
+            // "nEditor" is running.
+            var ixmeVexProcesses = Process.GetProcessesByName("nEditor");
             if (ixmeVexProcesses.Length > 0)
             {
-                throw new InvalidOperationException("ixmeVex is currently running! Please close it before applying the update.");
+                throw new InvalidOperationException("nEditor is currently running! Please close it before applying the update.");
             }
 
             var url = $"{serverUrl.TrimEnd('/')}/api/update/download/{Uri.EscapeDataString(version)}";
@@ -214,7 +214,7 @@ namespace ixmeVex.Updater.Services
                     {
                         if (response.StatusCode == (HttpStatusCode)429)
                         {
-                            throw new InvalidOperationException("Przekroczono limit pobrań (maksymalnie 2 na minutę). Odczekaj chwilę przed kolejną próbą.");
+                            throw new InvalidOperationException(LocalizationService.Get("ErrorRateLimit"));
                         }
                         throw new InvalidOperationException("Download failed with status HTTP " + (int)response.StatusCode);
                     }
