@@ -50,8 +50,8 @@ namespace ixmeVex.Updater.Services
                 string json = serializer.Serialize(config);
                 
                 // CurrentUser scope means only the same Windows account can decrypt the file.
-                byte[] light = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), Entropy, DataProtectionScope.CurrentUser);
-                File.WriteAllBytes(filePath, light);
+                byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), Entropy, DataProtectionScope.CurrentUser);
+                File.WriteAllBytes(filePath, protectedBytes);
             }
             catch (Exception)
             {

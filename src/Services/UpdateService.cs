@@ -186,8 +186,8 @@ namespace ixmeVex.Updater.Services
 
             // Extraction overwrites files in place, so it refuses to start while any process named
             // "nEditor" is running.
-            var ixmeVexProcesses = Process.GetProcessesByName("nEditor");
-            if (ixmeVexProcesses.Length > 0)
+            var editorProcesses = Process.GetProcessesByName("nEditor");
+            if (editorProcesses.Length > 0)
             {
                 throw new InvalidOperationException("nEditor is currently running! Please close it before applying the update.");
             }
@@ -284,7 +284,7 @@ namespace ixmeVex.Updater.Services
                     CryptoService.DecryptStream(encryptedIn, zipOut, decryptKey);
                 }
 
-                // 3. Extract and overwrite ixmeVex files
+                // 3. Extract and overwrite nEditor files
                 progress?.Report(new DownloadProgressReport { StatusMessage = "Extracting and updating files in-place...", Percentage = 100 });
 
                 var targetRoot = Path.GetFullPath(targetDir);
