@@ -72,10 +72,8 @@ namespace ixmeVex.Updater
 
         private void ApplyLocalization()
         {
-            string suffix = "";
-            
-            Title = LocalizationService.Get("AppTitle") + suffix;
-            TxtHeaderTitle.Text = LocalizationService.Get("AppTitle") + suffix;
+            Title = LocalizationService.Get("AppTitle");
+            TxtHeaderTitle.Text = LocalizationService.Get("AppTitle");
             LblLanguage.Text = LocalizationService.Get("LanguageLabel");
             LblEmail.Text = LocalizationService.Get("EmailLabel");
             TxtEmail.ToolTip = LocalizationService.Get("EmailTooltip");
@@ -132,8 +130,7 @@ namespace ixmeVex.Updater
                 // If still empty, default to the application's own folder
                 if (string.IsNullOrWhiteSpace(TxtTargetDir.Text))
                 {
-                    string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    TxtTargetDir.Text = baseDirectory;
+                    TxtTargetDir.Text = AppDomain.CurrentDomain.BaseDirectory;
                 }
             }
             catch (Exception ex)
