@@ -30,9 +30,8 @@ namespace ixmeVex.Updater.Services
 
         static UpdateService()
         {
-            // The cast value is not a named member of SecurityProtocolType in .NET Framework
-            // 4.7.2; it is OR-ed with Tls12 so both protocols are offered.
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+            // Tls13 is OR-ed with Tls12 so both protocols are offered.
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
             // One client is shared for the process lifetime; the 15 minute timeout covers each
             // request up to its response headers, so a streamed download body is read past it.
