@@ -594,7 +594,7 @@ namespace ixmeVex.Updater.Services
                 return value;
             }
 
-            // Domyślny fallback do angielskiego
+            // The English table is the fallback
             if (Translations.TryGetValue("en", out var enDict) && enDict.TryGetValue(key, out string enValue))
             {
                 return enValue;
